@@ -1,0 +1,9 @@
+namespace Agilent.B1500.Logging.ServiceInterface
+{
+    public interface ICalibLogWriter
+    {
+        void Write(CalibLogRecord record);
+
+        void Close();
+    }
+}

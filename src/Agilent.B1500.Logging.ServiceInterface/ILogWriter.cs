@@ -1,0 +1,9 @@
+namespace Agilent.B1500.Logging.ServiceInterface
+{
+    public interface ILogWriter
+    {
+        void Write(LogRecord record);
+
+        void Close();
+    }
+}
