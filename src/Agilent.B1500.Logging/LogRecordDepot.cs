@@ -313,7 +313,7 @@ namespace Agilent.B1500.Logging
 
         private String CreateFullPathFrom(LogRecordName name)
         {
-            String fileName = Path.ChangeExtension(name.ToString(), Traits.LogRecordExtension);
+            String fileName = name.ToString() + Traits.LogRecordExtension;
             if (fileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 ||
                 fileName.IndexOf(Path.VolumeSeparatorChar) >= 0)
             {

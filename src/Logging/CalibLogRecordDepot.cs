@@ -49,7 +49,7 @@ namespace Agilent.B1500.Logging
 			}
 			catch (System.SystemException x)
 			{
-				throw new LogRecordOperationException(x);
+				throw new CalibLogRecordOperationException(x);
 			}
 		}
 
@@ -341,7 +341,7 @@ namespace Agilent.B1500.Logging
 
 		private string CreateFullPathFrom(CalibLogRecordName name)
 		{
-			return Path.Combine(depot.FullName, Path.ChangeExtension(name.ToString(), Traits.CalibLogRecordExtension));
+			return Path.Combine(depot.FullName, name.ToString() + Traits.CalibLogRecordExtension);
 		}
 
 		private static DirectoryInfo SecureDepot(string depotPath)
