@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -45,7 +46,7 @@ namespace Agilent.B1500.Logging.Tests
             DateTime deadline = DateTime.Now.AddSeconds(5);
             while (Files(folder, "*.xml").Length > count && DateTime.Now < deadline)
             {
-                System.Threading.Thread.Sleep(20);
+                Thread.Sleep(20);
             }
             return Files(folder, "*.xml");
         }
