@@ -54,7 +54,10 @@ namespace Agilent.B1500.Logging
 
         ~LogRecordDepot()
         {
-            statMutex.Close();
+            if (statMutex != null)
+            {
+                statMutex.Close();
+            }
         }
 
         public String DepotPath
@@ -230,6 +233,7 @@ namespace Agilent.B1500.Logging
                 }
                 catch
                 {
+                    stat.RemoveAt(0);
                 }
                 finally
                 {

@@ -55,7 +55,10 @@ namespace Agilent.B1500.Logging
 
 		~CalibLogRecordDepot()
 		{
-			statMutex.Close();
+			if (statMutex != null)
+			{
+				statMutex.Close();
+			}
 		}
 
 
@@ -259,6 +262,7 @@ namespace Agilent.B1500.Logging
 				}
 				catch
 				{
+					stat.RemoveAt(0);
 				}
 				finally
 				{

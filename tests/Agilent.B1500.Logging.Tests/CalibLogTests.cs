@@ -117,6 +117,22 @@ namespace Agilent.B1500.Logging.Tests
         }
 
         [Fact]
+        public void RecordStoreIsTrimmedPastARecordFileRemovedFromOutside()
+        {
+            repository.WriteConfig(".calib.config.xml", "CalibLogConfig", "<CalibLogRecord.CountCriterion>100</CalibLogRecord.CountCriterion>");
+            CalibLogManager.SetRepositoryRoot(repository.Root);
+            for (int item = 1; item < 200; item++)
+            {
+                Write(item.ToString());
+            }
+            string[] files = repository.Files(".calib.records", "*.xml");
+            Write("200");
+            repository.DeleteAheadOfTrimming(files, 50);
+
+            Assert.Equal(100, repository.WaitForFiles(".calib.records", 100).Length);
+        }
+
+        [Fact]
         public void SettingsAreWrittenWithDefaultsAndReadBackWithOutOfRangeValuesDefaulted()
         {
             CalibLogManager.SetRepositoryRoot(repository.Root);
@@ -206,6 +222,8 @@ namespace Agilent.B1500.Logging.Tests
             Directory.CreateDirectory(repository.PathOf("other"));
             File.WriteAllText(repository.PathOf(Path.Combine("other", ".calib.records")), string.Empty);
             Assert.True(Refused(repository.PathOf("other")));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
 
             Write("a");
             Assert.Single(File.ReadAllLines(repository.PathOf("latest.log")));

@@ -118,6 +118,22 @@ namespace Agilent.B1500.Logging.Tests
         }
 
         [Fact]
+        public void RecordStoreIsTrimmedPastARecordFileRemovedFromOutside()
+        {
+            repository.WriteConfig(".config.xml", "LogConfig", "<LogRecord.CountCriterion>100</LogRecord.CountCriterion>");
+            LogManager.SetRepositoryRoot(repository.Root);
+            for (Int32 id = 1; id < 200; id++)
+            {
+                Write(id);
+            }
+            String[] files = repository.Files(".records", "*.xml");
+            Write(200);
+            repository.DeleteAheadOfTrimming(files, 50);
+
+            Assert.Equal(100, repository.WaitForFiles(".records", 100).Length);
+        }
+
+        [Fact]
         public void SettingsAreWrittenWithDefaultsAndReadBackWithOutOfRangeValuesDefaulted()
         {
             LogManager.SetRepositoryRoot(repository.Root);
@@ -206,6 +222,8 @@ namespace Agilent.B1500.Logging.Tests
             Directory.CreateDirectory(repository.PathOf("other"));
             File.WriteAllText(repository.PathOf(Path.Combine("other", ".records")), String.Empty);
             Assert.True(Refused(repository.PathOf("other")));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
 
             Write(1);
             Assert.Single(File.ReadAllLines(repository.PathOf("latest.log")));

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -49,6 +50,17 @@ namespace Agilent.B1500.Logging.Tests
                 Thread.Sleep(20);
             }
             return Files(folder, "*.xml");
+        }
+
+        // Waits until the background trimming has deleted the oldest of files, then
+        // deletes files[index] from outside, ahead of the trimming.
+        public void DeleteAheadOfTrimming(String[] files, Int32 index)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (File.Exists(files[0]) && watch.Elapsed < TimeSpan.FromSeconds(5))
+            {
+            }
+            File.Delete(files[index]);
         }
 
         public void Dispose()
