@@ -170,11 +170,11 @@ namespace Agilent.B1500.Logging
 				CalibLogRecordName recordName = new CalibLogRecordName(record);
 
 				int last = stat.Count - 1;
-				CalibLogRecordName master = (last < 0) ? null : stat[last];
+				CalibLogRecordName lastName = (last < 0) ? null : stat[last];
 
-				if ((master != null) && (CalibLoggedOrderComparer.Compare(recordName, master) <= 0))
+				if ((lastName != null) && (CalibLoggedOrderComparer.Compare(recordName, lastName) <= 0))
 				{
-					record.CalibLoggedTimeOrder = recordName.CalibLoggedTimeOrder = master.CalibLoggedTimeOrder + 1;
+					record.CalibLoggedTimeOrder = recordName.CalibLoggedTimeOrder = lastName.CalibLoggedTimeOrder + 1;
 				}
 
 				stat.Add(recordName);

@@ -128,11 +128,11 @@ namespace Agilent.B1500.Logging
         string CreatePathForPreservation()
         {
             latest.Refresh();
-            string archiveName_base = latest.LastWriteTime.ToString(Traits.DateTimePattern);
-            string archivePath = Path.Combine(depot.FullName, Path.ChangeExtension(archiveName_base, Traits.LogFileExtension));
+            string archiveNameBase = latest.LastWriteTime.ToString(Traits.DateTimePattern);
+            string archivePath = Path.Combine(depot.FullName, Path.ChangeExtension(archiveNameBase, Traits.LogFileExtension));
             for (int seq = 1; File.Exists(archivePath); )
             {
-                archivePath = Path.Combine(depot.FullName, Path.ChangeExtension(archiveName_base + Traits.BranchPrefix + seq, Traits.LogFileExtension));
+                archivePath = Path.Combine(depot.FullName, Path.ChangeExtension(archiveNameBase + Traits.BranchPrefix + seq, Traits.LogFileExtension));
                 seq++;
             }
             return archivePath;
