@@ -49,7 +49,6 @@ namespace Agilent.B1500.Logging
 		[Conditional("DEBUG")]
 		public static void Inactivate()
 		{
-			CalibLogManager manager = CalibLogManager.instance;
 		}
 
 		internal static CalibLogManager Instance

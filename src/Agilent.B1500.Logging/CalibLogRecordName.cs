@@ -67,8 +67,8 @@ namespace Agilent.B1500.Logging
         public static CalibLogRecordName Parse(string name)
         {
             string[] textualFields = name.Split(Traits.FieldDelimiter);
-            CalibLogRecordName.Traits.Field[] fields
-                = (CalibLogRecordName.Traits.Field[]) Enum.GetValues(typeof (CalibLogRecordName.Traits.Field));
+            Traits.Field[] fields
+                = (Traits.Field[]) Enum.GetValues(typeof (Traits.Field));
             if (textualFields.Length != fields.Length)
             {
                 throw new ParsingException(name);
@@ -101,28 +101,28 @@ namespace Agilent.B1500.Logging
             }
             return writer.ToString();
         }
-        string GetFieldValue(CalibLogRecordName.Traits.Field field)
+        string GetFieldValue(Traits.Field field)
         {
             switch (field)
             {
-                case Traits.Field.CalibLoggedTime: return calibLoggedTime.ToString(CalibLogRecordName.Traits.DateTimePattern);
+                case Traits.Field.CalibLoggedTime: return calibLoggedTime.ToString(Traits.DateTimePattern);
                 case Traits.Field.CalibLoggedTimeOrder: return calibLoggedTimeOrder.ToString();
                 case Traits.Field.CalibItem: return calibItem;
                 case Traits.Field.CalibResult: return calibResult;
-                case Traits.Field.IssuedTime: return issuedTime.ToString(CalibLogRecordName.Traits.DateTimePattern);
+                case Traits.Field.IssuedTime: return issuedTime.ToString(Traits.DateTimePattern);
                 case Traits.Field.NlsMessageId: return nlsMessageId.ToString();
                 default: return string.Empty;
             }
         }
-        void SetFieldValue(CalibLogRecordName.Traits.Field field, string value)
+        void SetFieldValue(Traits.Field field, string value)
         {
             switch (field)
             {
-                case Traits.Field.CalibLoggedTime: calibLoggedTime = DateTime.ParseExact(value, Traits.DateTimePattern, CalibLogRecordName.Traits.DateTimeFormatInfo); break;
+                case Traits.Field.CalibLoggedTime: calibLoggedTime = DateTime.ParseExact(value, Traits.DateTimePattern, Traits.DateTimeFormatInfo); break;
                 case Traits.Field.CalibLoggedTimeOrder: calibLoggedTimeOrder = uint.Parse(value); break;
                 case Traits.Field.CalibItem: calibItem = value; break;
                 case Traits.Field.CalibResult: calibResult = value; break;
-                case Traits.Field.IssuedTime: issuedTime = DateTime.ParseExact(value, Traits.DateTimePattern, CalibLogRecordName.Traits.DateTimeFormatInfo); break;
+                case Traits.Field.IssuedTime: issuedTime = DateTime.ParseExact(value, Traits.DateTimePattern, Traits.DateTimeFormatInfo); break;
                 case Traits.Field.NlsMessageId: nlsMessageId = int.Parse(value); break;
                 default: break;
             }

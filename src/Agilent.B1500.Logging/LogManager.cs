@@ -31,7 +31,6 @@ namespace Agilent.B1500.Logging
         [System.Diagnostics.Conditional("DEBUG")]
         public static void Inactivate()
         {
-            if (instance != null) { }
         }
         internal static LogManager Instance
         {

@@ -3,7 +3,7 @@ using Agilent.B1500.Logging.ServiceInterface;
 
 namespace Agilent.B1500.Logging
 {
-    public class LogWriter : AutoMarshalByRefObject, Agilent.B1500.Logging.ServiceInterface.ILogWriter
+    public class LogWriter : AutoMarshalByRefObject, ILogWriter
     {
         private LogManager manager;
 
